@@ -605,10 +605,9 @@ namespace LEGO.BCL
 							// the nominal chunk size. It ignores how big the last chunk really is
 							// and how many bytes each chunk has actually received.
 							downloadProgress.CurrentSize = downloadSize / chunkCount * index;
-							// The rate is bytes per millisecond, truncated to a whole number
-							// before it is multiplied by 1000. A rate under 1 byte/ms therefore
-							// shows as 0, and the remaining time then also falls back to 0.
-							downloadProgress.BytesPerSec = (long)((double)downloadProgress.CurrentSize / DateTime.Now.Subtract(startTime).TotalMilliseconds) * 1000L;
+							// The rate is computed in bytes per second and only then truncated to
+							// a whole number.
+							downloadProgress.BytesPerSec = (long)((double)downloadProgress.CurrentSize / DateTime.Now.Subtract(startTime).TotalMilliseconds * 1000.0);
 							downloadProgress.RemainTime = ((downloadProgress.BytesPerSec > 0) ? ((int)((downloadProgress.TotalSize - downloadProgress.CurrentSize) / downloadProgress.BytesPerSec)) : 0);
 							onProgress?.Invoke(downloadProgress);
 						}

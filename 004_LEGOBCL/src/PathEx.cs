@@ -28,9 +28,10 @@ namespace LEGO.BCL
             rootPath = NormalizeFilepath(rootPath);
             fullPath = NormalizeFilepath(fullPath);
 
-            // This is a plain prefix test, so root "c:\app" also matches "c:\apple\x" and the
-            // result is "le\x". The result keeps a leading backslash, for example "\sub\f.txt".
-            if (!fullPath.StartsWith(rootPath))
+            // The root matches only as a whole path component: the root itself, or the root
+            // followed by a separator. The result keeps a leading backslash, for example
+            // "\sub\f.txt".
+            if (!fullPath.StartsWith(rootPath) || fullPath.Length > rootPath.Length && fullPath[rootPath.Length] != Path.DirectorySeparatorChar)
                 throw new Exception("Could not find rootPath in fullPath when calculating relative path.");
 
             return fullPath.Substring(rootPath.Length);
@@ -59,8 +60,7 @@ namespace LEGO.BCL
         }
 
         /// <summary>
-        /// Returns true when the path's root names a drive that is ready. The file system type is
-        /// not read here.
+        /// Returns true when the path's root names a drive that is ready and formatted as NTFS.
         /// </summary>
         public static bool IsNTFSDrive(this string path)
         {
@@ -85,7 +85,7 @@ namespace LEGO.BCL
 
                 // Drive names carry a trailing backslash, for example "C:\", so a root from
                 // GetPathRoot for "C:" alone has none and does not match.
-                var isNtfsDrive = DriveInfo.GetDrives().Where(d => d.IsReady).Any(d => d.Name.EqualIgnoreCase(dir));
+                var isNtfsDrive = DriveInfo.GetDrives().Where(d => d.IsReady).Any(d => d.Name.EqualIgnoreCase(dir) && d.DriveFormat.EqualIgnoreCase("NTFS"));
                 if (!isNtfsDrive)
                 {
                     var stackTrace = new CustomException(dir + " is not NTFS Drive");

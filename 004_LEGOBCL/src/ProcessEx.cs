@@ -49,8 +49,7 @@ namespace LEGO.BCL
                 }
 
                 var fileNameBuilder = new StringBuilder(buffer);
-                // The size given is one more than the capacity.
-                var bufferSize = (uint)fileNameBuilder.Capacity + 1;
+                var bufferSize = (uint)fileNameBuilder.Capacity;
                 return QueryFullProcessImageName(process.Handle, 0, fileNameBuilder, ref bufferSize) ? fileNameBuilder.ToString() : string.Empty;
             }
             catch (Exception ex)
