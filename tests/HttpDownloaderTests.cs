@@ -20,20 +20,34 @@ namespace LEGO.Tests
             }
         }
 
+        class Logger : ILogger
+        {
+            public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+
+            public void Debug(string log) => Lines.Enqueue(log);
+            public void Info(string log) => Lines.Enqueue(log);
+            public void Warn(string log) => Lines.Enqueue(log);
+            public void Error(string log) => Lines.Enqueue(log);
+            public void Fatal(string log, Exception ex) => Lines.Enqueue(log);
+        }
+
         delegate void DownloadMethod(List<HttpDownloader.Item> items, long totalSize, Action<HttpDownloader.DownloadProgress> onProgress, Action<HttpDownloader.Item> onFinishedOne, Action<bool> onFinishedAll, Action<long, long> onStatistics, CancellationTokenSource cancelToken);
 
         readonly TestServer _server = new TestServer();
         readonly string _downloads = TestServer.TempFolder();
         readonly ErrorHandler _errors = new ErrorHandler();
+        readonly Logger _logger = new Logger();
 
         public HttpDownloaderTests()
         {
             HttpDownloader.SetHttpErrorHandler(_errors);
+            HttpDownloader.SetLogger(_logger);
         }
 
         public void Dispose()
         {
             HttpDownloader.SetHttpErrorHandler(null);
+            HttpDownloader.SetLogger(null);
             _server.Dispose();
         }
 
@@ -68,8 +82,9 @@ namespace LEGO.Tests
             Assert.Equal(12345, HttpDownloader.GetSize(_server.Url + "/size.bin"));
             Assert.Equal(0, HttpDownloader.GetSize(_server.Url + "/empty.bin"));
 
-            Assert.Throws<CustomException>(() => HttpDownloader.GetSize(_server.Url + "/missing.bin"));
+            Assert.Throws<CustomException>(() => HttpDownloader.GetSize(_server.Url + "/missing%20file.bin"));
             Assert.Contains(404, _errors.StatusCodes);
+            Assert.Contains($"HttpDownloader::GetSize : Failed to {_server.Url}/missing file.bin", _logger.Lines);
         }
 
         [Fact]
@@ -131,6 +146,7 @@ namespace LEGO.Tests
 
             Assert.True(HttpDownloader.Validate(url, bytes.Length, local));
             Assert.False(HttpDownloader.Validate(url, bytes.Length + 1, local));
+            Assert.Contains("HttpDownloader::Validate : Size is different!! local = 200 B, remote = 201 B", _logger.Lines);
 
             bytes[150] ^= 0xFF;
             File.WriteAllBytes(local, bytes);
@@ -139,6 +155,7 @@ namespace LEGO.Tests
             Serve("large.bin", 100000);
             File.WriteAllBytes(local, File.ReadAllBytes(Path.Combine(_server.Folder, "large.bin")));
             Assert.True(HttpDownloader.Validate(_server.Url + "/large.bin", 100000, local));
+            Assert.Contains(_logger.Lines, line => line.EndsWith("size = 97.66 KB"));
         }
     }
 }
