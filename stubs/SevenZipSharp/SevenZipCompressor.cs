@@ -59,8 +59,8 @@ namespace SevenZip
             foreach (var file in fileFullNames)
                 FileCompressionStarted?.Invoke(this, new FileNameEventArgs { FileName = file });
 
-            var level = CompressionLevel == CompressionLevel.Fast ? 3 : 5;
-            var arguments = $"a -t7z -bd -y -m0={CompressionMethod} -mx={level}"
+            // Fast, the only level here, is 7-Zip's level 3.
+            var arguments = $"a -t7z -bd -y -m0={CompressionMethod} -mx=3"
                 + (VolumeSize > 0 ? $" -v{VolumeSize}b" : string.Empty)
                 + " " + string.Join(" ", new[] { archiveName }.Concat(fileFullNames).Select(Quote));
 
