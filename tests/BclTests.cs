@@ -15,6 +15,8 @@ namespace LEGO.Tests
         public void AppConfigAddsUpdatesAndReads()
         {
             var key = "key-" + Guid.NewGuid().ToString("N");
+            var logger = new HttpDownloaderTests.Logger();
+            AppConfig.SetLogger(logger);
             Assert.Equal(string.Empty, AppConfig.Read(key));
 
             AppConfig.AddUpdate(key, "first");
@@ -22,8 +24,10 @@ namespace LEGO.Tests
             AppConfig.AddUpdate(key, "second");
             Assert.Equal("second", AppConfig.Read(key));
             AppConfig.ReadAll();
+            Assert.Contains($"AppConfig::ReadAll : Key = [{key}], Value = [second]", logger.Lines);
 
             Assert.Equal("clear value", AppConfig.Decrypt("clear value"));
+            AppConfig.SetLogger(null);
         }
 
         [Fact]

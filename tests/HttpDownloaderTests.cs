@@ -20,7 +20,7 @@ namespace LEGO.Tests
             }
         }
 
-        class Logger : ILogger
+        internal class Logger : ILogger
         {
             public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
 

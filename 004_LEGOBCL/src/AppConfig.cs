@@ -51,7 +51,7 @@ namespace LEGO.BCL
                     // Iterate over the configuration and write out each key and value.
                     foreach (var key in settings.AllKeys)
                     {
-                        _logger?.Debug(string.Format("{0} : Key = [{1}], Value = [{2}]", method, key, settings[key]));
+                        _logger?.Debug(string.Format("{0} : Key = [{1}], Value = [{2}]", method, key, settings[key].Value));
                     }
                 }
             }

@@ -49,7 +49,8 @@ namespace LEGO.BCL
                 }
 
                 var fileNameBuilder = new StringBuilder(buffer);
-                var bufferSize = (uint)fileNameBuilder.Capacity;
+                // The size given is one more than the capacity.
+                var bufferSize = (uint)fileNameBuilder.Capacity + 1;
                 return QueryFullProcessImageName(process.Handle, 0, fileNameBuilder, ref bufferSize) ? fileNameBuilder.ToString() : string.Empty;
             }
             catch (Exception ex)
