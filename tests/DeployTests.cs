@@ -10,6 +10,9 @@ using Xunit;
 
 namespace LEGO.Tests
 {
+    // Shares its collection with ProcessExTests, so no program is started by name while the split
+    // test has emptied PATH.
+    [Collection(nameof(ProcessExTests))]
     public class DeployTests
     {
         readonly string _work = TestServer.TempFolder();
@@ -118,6 +121,20 @@ namespace LEGO.Tests
             Assert.Equal((ulong)volumes.Sum(v => new FileInfo(v).Length), parser.TotalCompressedSize);
             foreach (var volume in volumes)
                 Assert.Equal((ulong)new FileInfo(volume).Length, Entry(lists, "/", Path.GetFileName(volume)).FileSize);
+
+            // Without 7-Zip the split fails and writes no manifest.
+            File.Delete(PathOf("meta.json"));
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", _work);
+            try
+            {
+                Assert.False(split.SplitOne());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+            Assert.False(File.Exists(PathOf("meta.json")));
         }
 
         [Fact]

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using LEGO.BCL;
 using Xunit;
 
@@ -63,12 +65,12 @@ namespace LEGO.Tests
         /// <summary>
         /// Runs one download and gives what onFinishedAll said, the items finished and the progress calls.
         /// </summary>
-        Tuple<bool, int, int> Run(DownloadMethod download, List<HttpDownloader.Item> items, long totalSize)
+        Tuple<bool, int, int> Run(DownloadMethod download, List<HttpDownloader.Item> items, long totalSize, Action<HttpDownloader.DownloadProgress> onProgress = null)
         {
             var results = new BlockingCollection<bool>();
             var finished = 0;
             var progress = 0;
-            download(items, totalSize, p => Interlocked.Increment(ref progress), i => Interlocked.Increment(ref finished), results.Add, null, null);
+            download(items, totalSize, p => { Interlocked.Increment(ref progress); onProgress?.Invoke(p); }, i => Interlocked.Increment(ref finished), results.Add, null, null);
             Assert.True(results.TryTake(out var result, TimeSpan.FromSeconds(60)));
             Assert.False(results.TryTake(out _, TimeSpan.FromMilliseconds(200)));
             return Tuple.Create(result, finished, progress);
@@ -100,6 +102,38 @@ namespace LEGO.Tests
             Assert.Equal(small, File.ReadAllBytes(Path.Combine(_downloads, "small.bin")));
             Assert.Equal(large, File.ReadAllBytes(Path.Combine(_downloads, "large.bin")));
             Assert.False(Directory.Exists(Path.Combine(_downloads, "large.bin.tmp")));
+        }
+
+        [Fact]
+        public void DownloadOldFailsOnAFailedMergeOrChunkAndReleasesTheFile()
+        {
+            // The chunk is gone before the merge reads it.
+            Serve("merge.bin", 1000);
+            var merge = Run(HttpDownloader.DownloadOld, new List<HttpDownloader.Item> { Item("merge.bin") }, -1, p => Directory.Delete(p.FileName + ".tmp", true));
+            Assert.Equal(Tuple.Create(false, 0), Tuple.Create(merge.Item1, merge.Item2));
+
+            // HEAD gives a size and every ranged GET fails.
+            var url = $"http://127.0.0.1:{TestServer.FreePort()}/";
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(url);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        var context = listener.GetContext();
+                        if (context.Request.HttpMethod == "HEAD")
+                            context.Response.ContentLength64 = 1000;
+                        else
+                            context.Response.StatusCode = 404;
+                        context.Response.Close();
+                    }
+                });
+                var local = Path.Combine(_downloads, "chunk.bin");
+                Assert.False(Run(HttpDownloader.DownloadOld, new List<HttpDownloader.Item> { new HttpDownloader.Item(url + "chunk.bin", local) }, -1).Item1);
+                File.WriteAllText(local, "released");
+            }
         }
 
         [Fact]

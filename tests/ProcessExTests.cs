@@ -8,6 +8,7 @@ using Xunit;
 
 namespace LEGO.Tests
 {
+    [Collection(nameof(ProcessExTests))]
     public class ProcessExTests
     {
         static void WaitUntil(Func<bool> condition)

@@ -18,17 +18,21 @@ namespace LEGO.Tests
 
         public TestServer()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            _server = new WebServer(Folder, port);
+            _server = new WebServer(Folder, FreePort());
             _server.Posted += (path, body) => Posts.Add(Tuple.Create(path, body));
             _server.Start();
         }
 
         public string Url => _server.Url;
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         public static string TempFolder()
         {

@@ -57,8 +57,8 @@ namespace LEGO.Service.Deploy {
                 FileEx.DeleteDirectory(OutputDir, true);
                 Directory.CreateDirectory(OutputDir);
 
-                // Compression errors are only logged here, so the manifest is still written from
-                // whatever files are in OutputDir.
+                // A compression error is logged and thrown, so no manifest is written and
+                // SplitOne returns false.
                 CreateMultiVolumeFiles();
                 CreateDeployList();
 
@@ -124,7 +124,7 @@ namespace LEGO.Service.Deploy {
                 _logger?.Debug(logPrefix + " : Target = " + StringEx.ToReadablePath(TargetFile) + ", Output = " + StringEx.ToReadablePath(OutputDir));
 
                 var sevenZipCompressor = new SevenZipCompressor {
-                    VolumeSize = 1048576 * VolumeSizeMB,
+                    VolumeSize = 1048576L * VolumeSizeMB,
                     CompressionLevel = CompressionLevel.Fast,
                     CompressionMethod = CompressionMethod.Deflate
                 };
@@ -153,6 +153,7 @@ namespace LEGO.Service.Deploy {
             }
             catch (Exception e) {
                 _logger?.Fatal(logPrefix, e);
+                throw;
             }
         }
 

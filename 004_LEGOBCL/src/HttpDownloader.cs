@@ -349,14 +349,16 @@ namespace LEGO.BCL
 						}
 						offset += downloadResult.Size;
 						// Merging runs in the background while the next item starts downloading. A
-						// merge failure is only noticed when the next item finishes, through
-						// failMerge. onFinishedAll(true) fires once the merge count reaches
-						// items.Count.
+						// merge failure calls onFinishedAll(false) at once, and the next item stops
+						// when it finishes, through failMerge. onFinishedAll(true) fires once the
+						// merge count reaches items.Count.
 						Task.Factory.StartNew(delegate
 						{
 							if (!HttpDownloader.MergeFile(downloadResult.DestFileStream, downloadResult.TempPath, downloadResult.TempFiles))
 							{
 								failMerge = true;
+								onFinishedAll?.Invoke(false);
+								onFinishedAll = null;
 							}
 							else
 							{
@@ -415,6 +417,7 @@ namespace LEGO.BCL
 		{
 			string logPrefix = "HttpDownloader::DownloadOneOld";
 			CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+			FileStream destFileStream = null;
 			try
 			{
 				HttpDownloader._logger?.Debug(logPrefix + " : " + item.Url.ToReadableUrl() + " -> " + item.LocalPath.ToReadablePath());
@@ -450,7 +453,7 @@ namespace LEGO.BCL
 				// larger gives 100.
 				int chunkCount = (downloadSize <= 10485760) ? 1 : ((downloadSize <= 104857600) ? 5 : ((downloadSize <= 524288000) ? 20 : ((downloadSize <= 1073741824) ? 50 : 100)));
 				HttpDownloader._logger?.Debug($"{logPrefix} : ProcessCount = {Environment.ProcessorCount}, ChunkCount = {chunkCount}");
-				FileStream destFileStream = new FileStream(item.LocalPath, FileMode.Append);
+				destFileStream = new FileStream(item.LocalPath, FileMode.Append);
 				ConcurrentDictionary<long, string> tempFiles = new ConcurrentDictionary<long, string>();
 				List<Range> ranges = new List<Range>();
 				// Every chunk but the last gets downloadSize / chunkCount bytes. With 23 bytes and
@@ -512,6 +515,7 @@ namespace LEGO.BCL
 			}
 			catch (Exception ex)
 			{
+				destFileStream?.Dispose();
 				CustomException failure = new CustomException("Failed to download " + item.Url + ", " + ex.Message);
 				HttpDownloader._logger?.Fatal($"{logPrefix} : Failed to download {item.Url}, {ex.Message}", failure);
 				throw failure;
@@ -647,8 +651,8 @@ namespace LEGO.BCL
 					FileEx.Delete(item.Value);
 					HttpDownloader._logger?.Debug($"{logPrefix} : [{count++}] [{item.Key}], [{bytes.Length}], [{item.Value.ToReadablePath()}]");
 				}
-				// The destination stream is released only after a successful merge. If merging
-				// fails, the caller still holds it.
+				// The destination stream is released here after a successful merge, and in the
+				// catch below when merging fails.
 				destFileStream.Dispose();
 				FileEx.DeleteDirectory(tempPath, true);
 				HttpDownloader._logger?.Debug($"{logPrefix} : Completed!! {tempPath.ToReadablePath()}");
@@ -656,6 +660,7 @@ namespace LEGO.BCL
 			}
 			catch (Exception ex)
 			{
+				destFileStream.Dispose();
 				HttpDownloader._logger?.Fatal(logPrefix + " : " + ex.Message, ex);
 				return false;
 			}

@@ -157,6 +157,11 @@ namespace LEGO.BCL
                         _logger?.Fatal(logPrefix + " : " + ex.Message, ex);
                         onFinished?.Invoke(null);
                     }
+                    finally
+                    {
+                        pinger.Dispose();
+                        syncEvent.Dispose();
+                    }
                 };
 
                 var packetData = Encoding.ASCII.GetBytes("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa");

@@ -139,17 +139,29 @@ namespace LEGO.BCL
                 for (var index = 0; index < runningProcesses.Length; index++)
                 {
                     var p = runningProcesses[index];
-                    if (p.Id == currentProcessId)
-                        continue;
+                    try
+                    {
+                        if (p.Id == currentProcessId)
+                            continue;
 
-                    var mainWindowTitle = p.MainWindowTitle;
-                    var mainWindowClassName = new StringBuilder(100);
-                    // Processes without a main window pass a zero handle, so their class name
-                    // stays empty.
-                    GetClassName(p.MainWindowHandle, mainWindowClassName, 100);
+                        var mainWindowTitle = p.MainWindowTitle;
+                        var mainWindowClassName = new StringBuilder(100);
+                        // Processes without a main window pass a zero handle, so their class name
+                        // stays empty.
+                        GetClassName(p.MainWindowHandle, mainWindowClassName, 100);
 
-                    if (mainWindowTitle.EqualIgnoreCase(targetTitle) && mainWindowClassName.ToString().EqualIgnoreCase(targetClassName))
-                        runningPidCount++;
+                        if (mainWindowTitle.EqualIgnoreCase(targetTitle) && mainWindowClassName.ToString().EqualIgnoreCase(targetClassName))
+                            runningPidCount++;
+                    }
+                    catch (Exception e)
+                    {
+                        // A process that exits or cannot be read while it is looked at is skipped.
+                        _logger?.Debug($"{logPrefix} : PID = {p.Id}, {e.GetType()}");
+                    }
+                    finally
+                    {
+                        p.Dispose();
+                    }
                 }
                 return runningPidCount;
             }
@@ -245,8 +257,8 @@ namespace LEGO.BCL
         {
             const string logPrefix = nameof(ProcessEx) + "::" + nameof(Kill);
 
-            // Tries up to 3 times. KillProcessAndChildren catches its own errors, so the first try
-            // almost always returns true.
+            // Tries up to 3 times. KillProcessAndChildren throws when a kill fails, for example
+            // for lack of rights, so a failed try is retried.
             for (var i = 0; i < MAX_TRY_COUNT; i++)
             {
                 try
@@ -266,7 +278,7 @@ namespace LEGO.BCL
         /// <summary>
         /// Kills the children first, depth-first, and then the parent. Each child is found by
         /// ParentProcessID from WMI before the parent is gone. A process that has already exited is
-        /// logged at debug level and skipped.
+        /// logged at debug level and skipped. Any other error is logged and thrown.
         /// </summary>
         static void KillProcessAndChildren(int pid)
         {
@@ -300,6 +312,7 @@ namespace LEGO.BCL
             catch (Exception ex)
             {
                 _logger?.Fatal(logPrefix, ex);
+                throw;
             }
         }
 

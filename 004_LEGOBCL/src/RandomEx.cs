@@ -8,8 +8,9 @@ namespace LEGO.BCL
 
         static RandomEx()
         {
-            // The seed is only 0 to 999, so there are at most 1000 different sequences.
-            _random = new Random(DateTime.Now.Millisecond);
+            // A seed from a new Guid, so programs started in the same millisecond get different
+            // sequences.
+            _random = new Random(Guid.NewGuid().GetHashCode());
         }
 
         /// <summary>

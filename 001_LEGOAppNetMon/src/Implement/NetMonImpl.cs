@@ -248,8 +248,9 @@ namespace LEGO.App.NetMon.Implement
 
 								var successReplyArray = successReplies as PingReply[] ?? successReplies.ToArray();
 
-								// The average counts successful replies only and is 0 when there
-								// are none. Min and max cover every reply.
+								// The average and the minimum count successful replies only and are
+								// 0 when there are none, as a failed reply's time is 0. Max covers
+								// every reply.
 								double pingAvg = successReplyArray.Any() ? successReplyArray.ToList().Average(r => r.RoundtripTime) : 0.0;
 
 								string pingIpStr = "0.0.0.0";
@@ -272,7 +273,7 @@ namespace LEGO.App.NetMon.Implement
 									{"pingSent", targets.Count},
 									{"pingReceived", replies.Count(r => r.Status == IPStatus.Success)},
 									{"pingLost", replies.Count(r => r.Status != IPStatus.Success)},
-									{"pingMin", replies.Min(r => r.RoundtripTime)},
+									{"pingMin", successReplyArray.Any() ? successReplyArray.Min(r => r.RoundtripTime) : 0L},
 									{"pingMax", replies.Max(r => r.RoundtripTime)},
 									{"pingAvg", pingAvg}
 								};
@@ -285,6 +286,7 @@ namespace LEGO.App.NetMon.Implement
 						catch (Exception e)
 						{
 							_param.logger?.Error(logPrefix + " : " + e.Message);
+							onFinished?.Invoke(null);
 						}
 					});
 				});
