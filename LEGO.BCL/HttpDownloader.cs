@@ -46,10 +46,6 @@ namespace LEGO.BCL
 				get;
 				set;
 			}
-
-			public Range()
-			{
-			}
 		}
 
 		public class DownloadResult
@@ -95,10 +91,6 @@ namespace LEGO.BCL
 				get;
 				set;
 			}
-
-			public DownloadResult()
-			{
-			}
 		}
 
 		public class DownloadProgress
@@ -138,10 +130,6 @@ namespace LEGO.BCL
 				get;
 				set;
 			}
-
-			public DownloadProgress()
-			{
-			}
 		}
 
 		private static ILogger _logger;
@@ -149,8 +137,6 @@ namespace LEGO.BCL
 		private static IHttpErrorHandler _httpError;
 
 		private const int _maxTryCount = 5;
-
-		private const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
 
 		private static readonly object _lockObject;
 
@@ -168,13 +154,13 @@ namespace LEGO.BCL
 
 		public static void SetStatisticsInterval(int intervalSec)
 		{
-			HttpDownloader._statisticsIntervalSec = intervalSec;
+			_statisticsIntervalSec = intervalSec;
 		}
 
 		static HttpDownloader()
 		{
-			HttpDownloader._lockObject = new object();
-			HttpDownloader._statisticsIntervalSec = 60;
+			_lockObject = new object();
+			_statisticsIntervalSec = 60;
 			try
 			{
 				ServicePointManager.Expect100Continue = false;
@@ -186,10 +172,8 @@ namespace LEGO.BCL
 				ServicePointManager.CheckCertificateRevocationList = false;
 				try
 				{
-					// The numeric value is cast because the TLS 1.3 enum member may not exist on
-					// the target framework. Each catch drops the newest protocol until a
-					// combination is accepted.
-					ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13);
+					// Each catch drops the newest protocol until a combination is accepted.
+					ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13);
 				}
 				catch (NotSupportedException)
 				{
@@ -220,7 +204,7 @@ namespace LEGO.BCL
 			string logPrefix = "HttpDownloader::GetSize";
 			HttpWebResponse errorResponse;
 			WebResponse response;
-			for (int i = 0; i < 5; i++)
+			for (int i = 0; i < _maxTryCount; i++)
 			{
 				try
 				{
@@ -247,21 +231,21 @@ namespace LEGO.BCL
 				}
 				catch (Exception ex)
 				{
-					HttpDownloader.FireHttpError(url, ex);
+					FireHttpError(url, ex);
 					WebException webException = (ex as WebException) ?? (ex?.InnerException as WebException);
 					// A 416 response on HEAD is taken to mean an empty resource and returns 0
 					// without retrying. Any other failure is retried, up to 5 attempts in all,
 					// before throwing.
 					if (webException != null && webException.Status == WebExceptionStatus.ProtocolError && (errorResponse = (webException.Response as HttpWebResponse)) != null && errorResponse.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
 					{
-						HttpDownloader._logger?.Warn($"{logPrefix} : Requested url may be empty!! url = {url.ToReadableUrl()}, code = {errorResponse.StatusCode}");
+						_logger?.Warn($"{logPrefix} : Requested url may be empty!! url = {url.ToReadableUrl()}, code = {errorResponse.StatusCode}");
 						return 0L;
 					}
-					HttpDownloader._logger?.Fatal($"{logPrefix} : Failed to {url.ToReadableUrl()}, {ex.Message}", ex);
+					_logger?.Fatal($"{logPrefix} : Failed to {url.ToReadableUrl()}, {ex.Message}", ex);
 				}
 			}
 			CustomException failure = new CustomException("Failed to " + url.ToReadableUrl());
-			HttpDownloader._logger?.Fatal($"{logPrefix} : Failed to {url.ToReadableUrl()}", failure);
+			_logger?.Fatal($"{logPrefix} : Failed to {url.ToReadableUrl()}", failure);
 			throw failure;
 		}
 
@@ -270,7 +254,7 @@ namespace LEGO.BCL
 			string logPrefix = "HttpDownloader::DownloadOld";
 			Timer statisticsTimer = new Timer
 			{
-				Interval = (double)(HttpDownloader._statisticsIntervalSec * 1000)
+				Interval = _statisticsIntervalSec * 1000
 			};
 			DateTime startTime = DateTime.Now;
 			DateTime lastUpdateTime = DateTime.Now;
@@ -290,7 +274,7 @@ namespace LEGO.BCL
 						// A totalSize of -1 means the size is unknown, so one HEAD request is made
 						// per item to add it up. A GetSize failure throws and ends the whole batch
 						// as failed.
-						totalSize = items.Sum((Item item) => HttpDownloader.GetSize(item.Url));
+						totalSize = items.Sum((Item item) => GetSize(item.Url));
 					}
 					long offset = 0L;
 					int mergeCompleteCount = 0;
@@ -301,10 +285,10 @@ namespace LEGO.BCL
 						long size = dp.CurrentSize - lastStatisticsSize;
 						// The rate is bytes since the last tick divided by the seconds since the
 						// last tick. For example, 60 MB over 60 s gives 1 MB/s.
-						long bytesPerSec = (long)((double)size / DateTime.Now.Subtract(lastUpdateTime).TotalSeconds);
+						long bytesPerSec = (long)(size / DateTime.Now.Subtract(lastUpdateTime).TotalSeconds);
 						lastStatisticsSize = dp.CurrentSize;
 						lastUpdateTime = DateTime.Now;
-						HttpDownloader._logger?.Debug(logPrefix + " : Download statistics. bps = " + bytesPerSec.ToReadableSize() + ", size = " + size.ToReadableSize());
+						_logger?.Debug(logPrefix + " : Download statistics. bps = " + bytesPerSec.ToReadableSize() + ", size = " + size.ToReadableSize());
 						onStatistics?.Invoke(bytesPerSec, size);
 					};
 					statisticsTimer.Start();
@@ -320,14 +304,13 @@ namespace LEGO.BCL
 						// Each item's progress is reported relative to the bytes completed by the
 						// earlier items. offset is copied into a local here so that later
 						// increments to it do not change this item's base.
-						long closure = offset;
-						Item closureForItem = current;
+						long baseOffset = offset;
 						DownloadResult downloadResult = DownloadOneOld(current, delegate(DownloadProgress p)
 						{
 							dp.FileName = current.LocalPath;
-							dp.CurrentSize = closure + p.CurrentSize;
-							dp.BytesPerSec = (long)((double)dp.CurrentSize / DateTime.Now.Subtract(startTime).TotalSeconds);
-							dp.Progress = (float)dp.CurrentSize / (float)totalSize * 100f;
+							dp.CurrentSize = baseOffset + p.CurrentSize;
+							dp.BytesPerSec = (long)(dp.CurrentSize / DateTime.Now.Subtract(startTime).TotalSeconds);
+							dp.Progress = (float)dp.CurrentSize / totalSize * 100f;
 							// Remaining time is the bytes left divided by the average rate since
 							// the start. It is 0 while no rate is known yet.
 							dp.RemainTime = ((dp.BytesPerSec > 0) ? ((int)((dp.TotalSize - dp.CurrentSize) / dp.BytesPerSec)) : 0);
@@ -354,7 +337,7 @@ namespace LEGO.BCL
 						// merge count reaches items.Count.
 						Task.Factory.StartNew(delegate
 						{
-							if (!HttpDownloader.MergeFile(downloadResult.DestFileStream, downloadResult.TempPath, downloadResult.TempFiles))
+							if (!MergeFile(downloadResult.DestFileStream, downloadResult.TempPath, downloadResult.TempFiles))
 							{
 								failMerge = true;
 								onFinishedAll?.Invoke(false);
@@ -362,7 +345,7 @@ namespace LEGO.BCL
 							}
 							else
 							{
-								onFinishedOne?.Invoke(closureForItem);
+								onFinishedOne?.Invoke(current);
 								if (cancelToken?.IsCancellationRequested == true)
 								{
 									onFinishedAll?.Invoke(false);
@@ -401,15 +384,15 @@ namespace LEGO.BCL
 					double totalSeconds = DateTime.Now.Subtract(lastUpdateTime).TotalSeconds;
 					if (totalSeconds > 0.0)
 					{
-						long bytesPerSec = (long)((double)size / totalSeconds);
-						HttpDownloader._logger?.Debug(logPrefix + " : Download statistics. bps = " + bytesPerSec.ToReadableSize() + ", size = " + size.ToReadableSize());
+						long bytesPerSec = (long)(size / totalSeconds);
+						_logger?.Debug(logPrefix + " : Download statistics. bps = " + bytesPerSec.ToReadableSize() + ", size = " + size.ToReadableSize());
 						onStatistics?.Invoke(bytesPerSec, size);
 					}
 				}
 				catch (Exception)
 				{
 				}
-				HttpDownloader._logger?.Debug(logPrefix + " : End");
+				_logger?.Debug(logPrefix + " : End");
 			}
 		}
 
@@ -420,13 +403,13 @@ namespace LEGO.BCL
 			FileStream destFileStream = null;
 			try
 			{
-				HttpDownloader._logger?.Debug(logPrefix + " : " + item.Url.ToReadableUrl() + " -> " + item.LocalPath.ToReadablePath());
+				_logger?.Debug(logPrefix + " : " + item.Url.ToReadableUrl() + " -> " + item.LocalPath.ToReadablePath());
 				DownloadResult result = new DownloadResult
 				{
 					IsSucceeded = true,
 					FilePath = item.LocalPath
 				};
-				long downloadSize = HttpDownloader.GetSize(item.Url);
+				long downloadSize = GetSize(item.Url);
 				result.Size = downloadSize;
 				// The target file and any leftover temp directory are removed first, so chunks
 				// from an earlier run are never merged in.
@@ -452,7 +435,7 @@ namespace LEGO.BCL
 				// 100 MiB gives 5, up to 500 MiB gives 20, up to 1 GiB gives 50, and anything
 				// larger gives 100.
 				int chunkCount = (downloadSize <= 10485760) ? 1 : ((downloadSize <= 104857600) ? 5 : ((downloadSize <= 524288000) ? 20 : ((downloadSize <= 1073741824) ? 50 : 100)));
-				HttpDownloader._logger?.Debug($"{logPrefix} : ProcessCount = {Environment.ProcessorCount}, ChunkCount = {chunkCount}");
+				_logger?.Debug($"{logPrefix} : ProcessCount = {Environment.ProcessorCount}, ChunkCount = {chunkCount}");
 				destFileStream = new FileStream(item.LocalPath, FileMode.Append);
 				ConcurrentDictionary<long, string> tempFiles = new ConcurrentDictionary<long, string>();
 				List<Range> ranges = new List<Range>();
@@ -476,10 +459,10 @@ namespace LEGO.BCL
 					Start = (ranges.Any() ? (ranges.Last().End + 1) : 0),
 					End = downloadSize - 1
 				});
-				HttpDownloader._logger?.Debug($"{logPrefix} : Size = {downloadSize}, {item.Url.ToReadableUrl()}");
+				_logger?.Debug($"{logPrefix} : Size = {downloadSize}, {item.Url.ToReadableUrl()}");
 				foreach (Range range in ranges)
 				{
-					HttpDownloader._logger?.Debug($"{logPrefix} : Range start = {range.Start}, end = {range.End}, length = {range.End - range.Start + 1}");
+					_logger?.Debug($"{logPrefix} : Range start = {range.Start}, end = {range.End}, length = {range.End - range.Start + 1}");
 				}
 				DateTime startTime = DateTime.Now;
 				int index = 0;
@@ -488,22 +471,21 @@ namespace LEGO.BCL
 					MaxDegreeOfParallelism = Math.Max(Environment.ProcessorCount * 2, 20),
 					CancellationToken = cancellationTokenSource.Token
 				};
-				CancellationTokenSource ctsForClosure = cancellationTokenSource;
 				Parallel.ForEach(ranges, po, delegate(Range readRange)
 				{
 					try
 					{
-						HttpDownloader.DownloadChunk(readRange, item, po, tempPath, tempFiles, ref index, downloadSize, chunkCount, startTime, onProgress);
+						DownloadChunk(readRange, item, po, tempPath, tempFiles, ref index, downloadSize, chunkCount, startTime, onProgress);
 					}
 					catch (Exception chunkError)
 					{
 						// The first chunk that fails cancels the shared token so that other chunks
 						// stop at their next check. The exception then propagates out of
 						// Parallel.ForEach.
-						ctsForClosure.Cancel();
+						cancellationTokenSource.Cancel();
 						result.IsSucceeded = false;
 						CustomException failure = new CustomException("Failed to download " + item.Url + ", " + chunkError.Message);
-						HttpDownloader._logger?.Fatal($"{logPrefix} : Failed to download {item.Url}, {chunkError.Message}", failure);
+						_logger?.Fatal($"{logPrefix} : Failed to download {item.Url}, {chunkError.Message}", failure);
 						throw failure;
 					}
 				});
@@ -517,7 +499,7 @@ namespace LEGO.BCL
 			{
 				destFileStream?.Dispose();
 				CustomException failure = new CustomException("Failed to download " + item.Url + ", " + ex.Message);
-				HttpDownloader._logger?.Fatal($"{logPrefix} : Failed to download {item.Url}, {ex.Message}", failure);
+				_logger?.Fatal($"{logPrefix} : Failed to download {item.Url}, {ex.Message}", failure);
 				throw failure;
 			}
 			finally
@@ -529,7 +511,7 @@ namespace LEGO.BCL
 		private static void DownloadChunk(Range readRange, Item item, ParallelOptions po, string tempPath, ConcurrentDictionary<long, string> tempFiles, ref int index, long downloadSize, int chunkCount, DateTime startTime, Action<DownloadProgress> onProgress)
 		{
 			string logPrefix = "HttpDownloader::DownloadChunk";
-			for (int i = 1; i <= 5; i++)
+			for (int i = 1; i <= _maxTryCount; i++)
 			{
 				try
 				{
@@ -553,7 +535,7 @@ namespace LEGO.BCL
 					// does not check it, so a chunk already streaming runs to completion.
 					po.CancellationToken.ThrowIfCancellationRequested();
 					string tempFile = Path.Combine(tempPath, $"tmp_{Guid.NewGuid()}.tmp");
-					HttpDownloader._logger?.Debug($"{logPrefix} : Begin = {tempFile.ToReadablePath()}, Range = {readRange.Start}, {readRange.End}");
+					_logger?.Debug($"{logPrefix} : Begin = {tempFile.ToReadablePath()}, Range = {readRange.Start}, {readRange.End}");
 					using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
 					{
 						po.CancellationToken.ThrowIfCancellationRequested();
@@ -584,16 +566,16 @@ namespace LEGO.BCL
 							if (requested != received)
 							{
 								string message = logPrefix + " : Range = [" + $"{readRange.Start}, {readRange.End}" + "], " + $"Request = {requested}, " + $"Response = {response?.ContentLength}, " + $"received = {received}, " + $"StatusCode = {response.StatusCode}, " + tempFile.ToReadablePath();
-								HttpDownloader._logger?.Error(message);
+								_logger?.Error(message);
 								_httpError?.OnHttpError(item.Url, (int)response.StatusCode, "Invalid chunk size, " + $"Request = {requested}, " + $"Response = {response?.ContentLength}, " + $"Received={received}");
-								if (i >= 5)
+								if (i >= _maxTryCount)
 								{
 									throw new Exception(message);
 								}
 								continue;
 							}
 							po.CancellationToken.ThrowIfCancellationRequested();
-							lock (HttpDownloader._lockObject)
+							lock (_lockObject)
 							{
 								// Each chunk is keyed by its start offset, so MergeFile can put
 								// the chunks back in order by sorting the keys, whatever order
@@ -601,7 +583,7 @@ namespace LEGO.BCL
 								tempFiles.TryAdd(readRange.Start, tempFile);
 								index++;
 							}
-							float progress = (float)index / (float)chunkCount * 100f;
+							float progress = (float)index / chunkCount * 100f;
 							downloadProgress.FileName = item.LocalPath;
 							downloadProgress.Progress = progress;
 							downloadProgress.TotalSize = downloadSize;
@@ -611,22 +593,22 @@ namespace LEGO.BCL
 							downloadProgress.CurrentSize = downloadSize / chunkCount * index;
 							// The rate is computed in bytes per second and only then truncated to
 							// a whole number.
-							downloadProgress.BytesPerSec = (long)((double)downloadProgress.CurrentSize / DateTime.Now.Subtract(startTime).TotalMilliseconds * 1000.0);
+							downloadProgress.BytesPerSec = (long)(downloadProgress.CurrentSize / DateTime.Now.Subtract(startTime).TotalMilliseconds * 1000.0);
 							downloadProgress.RemainTime = ((downloadProgress.BytesPerSec > 0) ? ((int)((downloadProgress.TotalSize - downloadProgress.CurrentSize) / downloadProgress.BytesPerSec)) : 0);
 							onProgress?.Invoke(downloadProgress);
 						}
-						HttpDownloader._logger?.Debug($"{logPrefix} : Ended = {tempFile.ToReadablePath()}, Range = {readRange.Start}, {readRange.End}");
+						_logger?.Debug($"{logPrefix} : Ended = {tempFile.ToReadablePath()}, Range = {readRange.Start}, {readRange.End}");
 						break;
 					}
 				}
 				catch (Exception ex)
 				{
-					HttpDownloader.FireHttpError(item.Url, ex);
-					HttpDownloader._logger?.Fatal($"{logPrefix} : Range = {readRange.Start}, {readRange.End}, {item.Url.ToReadableUrl()}, {ex.Message}", ex);
-					if (i >= 5)
+					FireHttpError(item.Url, ex);
+					_logger?.Fatal($"{logPrefix} : Range = {readRange.Start}, {readRange.End}, {item.Url.ToReadableUrl()}, {ex.Message}", ex);
+					if (i >= _maxTryCount)
 					{
-						CustomException failure = new CustomException($"maxTrycount = {5}, Range = {readRange.Start}, {readRange.End}, {item.Url.ToReadableUrl()}, {ex.Message}");
-						HttpDownloader._logger?.Fatal($"{logPrefix} : maxTrycount = {5}, Range = {readRange.Start}, {readRange.End}, {item.Url.ToReadableUrl()}, {ex.Message}", failure);
+						CustomException failure = new CustomException($"maxTrycount = {_maxTryCount}, Range = {readRange.Start}, {readRange.End}, {item.Url.ToReadableUrl()}, {ex.Message}");
+						_logger?.Fatal($"{logPrefix} : maxTrycount = {_maxTryCount}, Range = {readRange.Start}, {readRange.End}, {item.Url.ToReadableUrl()}, {ex.Message}", failure);
 						throw;
 					}
 				}
@@ -649,19 +631,19 @@ namespace LEGO.BCL
 					byte[] bytes = File.ReadAllBytes(item.Value);
 					destFileStream.Write(bytes, 0, bytes.Length);
 					FileEx.Delete(item.Value);
-					HttpDownloader._logger?.Debug($"{logPrefix} : [{count++}] [{item.Key}], [{bytes.Length}], [{item.Value.ToReadablePath()}]");
+					_logger?.Debug($"{logPrefix} : [{count++}] [{item.Key}], [{bytes.Length}], [{item.Value.ToReadablePath()}]");
 				}
 				// The destination stream is released here after a successful merge, and in the
 				// catch below when merging fails.
 				destFileStream.Dispose();
 				FileEx.DeleteDirectory(tempPath, true);
-				HttpDownloader._logger?.Debug($"{logPrefix} : Completed!! {tempPath.ToReadablePath()}");
+				_logger?.Debug($"{logPrefix} : Completed!! {tempPath.ToReadablePath()}");
 				return true;
 			}
 			catch (Exception ex)
 			{
 				destFileStream.Dispose();
-				HttpDownloader._logger?.Fatal(logPrefix + " : " + ex.Message, ex);
+				_logger?.Fatal(logPrefix + " : " + ex.Message, ex);
 				return false;
 			}
 		}
@@ -672,15 +654,15 @@ namespace LEGO.BCL
 			try
 			{
 				FileInfo fileInfo = new FileInfo(localPath);
-				HttpDownloader._logger?.Debug(logPrefix + " : localPath = " + localPath.ToReadablePath() + ", url = " + url.ToReadableUrl() + ", size = " + size.ToReadableSize());
+				_logger?.Debug(logPrefix + " : localPath = " + localPath.ToReadablePath() + ", url = " + url.ToReadableUrl() + ", size = " + size.ToReadableSize());
 				if (!File.Exists(localPath))
 				{
-					HttpDownloader._logger?.Debug(logPrefix + " : Not exist!! " + localPath.ToReadablePath());
+					_logger?.Debug(logPrefix + " : Not exist!! " + localPath.ToReadablePath());
 					return false;
 				}
 				if (fileInfo.Length != size)
 				{
-					HttpDownloader._logger?.Debug(logPrefix + " : Size is different!! local = " + fileInfo.Length.ToReadableSize() + ", remote = " + size.ToReadableSize());
+					_logger?.Debug(logPrefix + " : Size is different!! local = " + fileInfo.Length.ToReadableSize() + ", remote = " + size.ToReadableSize());
 					return false;
 				}
 				// At this point the sizes already match, so an empty file is valid without any
@@ -716,7 +698,7 @@ namespace LEGO.BCL
 					HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
 					if (request == null)
 					{
-						HttpDownloader._logger?.Debug(logPrefix + " : Failed to create web request!!");
+						_logger?.Debug(logPrefix + " : Failed to create web request!!");
 						return false;
 					}
 					request.Proxy = null;
@@ -740,18 +722,18 @@ namespace LEGO.BCL
 							remoteCrc = Convert.ToUInt32(remoteCrc32.ComputeHash(remoteBuffer).Aggregate(string.Empty, (string current, byte b) => current + b.ToString("x2").ToLower()), 16);
 						}
 					}
-					HttpDownloader._logger?.Debug($"{logPrefix} : local crc = {localCrc}, remote crc = {remoteCrc}");
+					_logger?.Debug($"{logPrefix} : local crc = {localCrc}, remote crc = {remoteCrc}");
 					if (localCrc != remoteCrc)
 					{
 						return false;
 					}
 				}
-				HttpDownloader._logger?.Debug(logPrefix + " : Crc is correct! local = " + localPath.ToReadablePath() + ", url = " + url.ToReadableUrl());
+				_logger?.Debug(logPrefix + " : Crc is correct! local = " + localPath.ToReadablePath() + ", url = " + url.ToReadableUrl());
 				return true;
 			}
 			catch (Exception ex)
 			{
-				HttpDownloader._logger?.Fatal($"{logPrefix} : url = {url}, path = {localPath}, size = {size}, {ex.Message}", ex);
+				_logger?.Fatal($"{logPrefix} : url = {url}, path = {localPath}, size = {size}, {ex.Message}", ex);
 				return false;
 			}
 		}
@@ -794,22 +776,21 @@ namespace LEGO.BCL
 				{
 					return 0;
 				}
-				int status = 0;
 				WebException webException = (ex as WebException) ?? (ex?.InnerException as WebException);
 				if (webException == null)
 				{
-					return status;
+					return 0;
 				}
 				if (webException.Status != WebExceptionStatus.ProtocolError)
 				{
-					return status;
+					return 0;
 				}
 				HttpWebResponse httpWebResponse = webException.Response as HttpWebResponse;
 				if (httpWebResponse == null)
 				{
-					return status;
+					return 0;
 				}
-				return status = (int)httpWebResponse.StatusCode;
+				return (int)httpWebResponse.StatusCode;
 			}
 			catch (Exception)
 			{
@@ -823,7 +804,7 @@ namespace LEGO.BCL
 			_logger?.Debug(logPrefix);
 			Timer statisticsTimer = new Timer
 			{
-				Interval = HttpDownloader._statisticsIntervalSec * 1000
+				Interval = _statisticsIntervalSec * 1000
 			};
 			Timer timer = new Timer
 			{
@@ -843,7 +824,7 @@ namespace LEGO.BCL
 				{
 					if (totalSize == -1)
 					{
-						totalSize = items.Sum((Item item) => HttpDownloader.GetSize(item.Url));
+						totalSize = items.Sum((Item item) => GetSize(item.Url));
 					}
 					List<Item> forRemainCounting = new List<Item>();
 					forRemainCounting.AddRange(items);
@@ -864,7 +845,7 @@ namespace LEGO.BCL
 						try
 						{
 							long size = dp.CurrentSize - lastStatisticsSize;
-							long bytesPerSec = (long)((double)size / DateTime.Now.Subtract(lastUpdateTime).TotalSeconds);
+							long bytesPerSec = (long)(size / DateTime.Now.Subtract(lastUpdateTime).TotalSeconds);
 							lastStatisticsSize = dp.CurrentSize;
 							lastUpdateTime = DateTime.Now;
 							_logger?.Debug(logPrefix + " : Download statistics. bps = " + bytesPerSec.ToReadableSize() + ", size = " + size.ToReadableSize());
@@ -896,7 +877,7 @@ namespace LEGO.BCL
 					timer.Start();
 					Parallel.ForEach(items, po, delegate(Item item)
 					{
-						HttpDownloader.DownloadOne(item, po, delegate(long received)
+						DownloadOne(item, po, delegate(long received)
 						{
 							lock (lockObj)
 							{
@@ -908,8 +889,8 @@ namespace LEGO.BCL
 									// far. The clamp keeps the running total from going below zero
 									// if these deltas overlap.
 									dp.CurrentSize = Math.Max(0L, dp.CurrentSize);
-									dp.BytesPerSec = (long)((double)dp.CurrentSize / DateTime.Now.Subtract(startTime).TotalSeconds);
-									dp.Progress = (float)dp.CurrentSize / (float)totalSize * 100f;
+									dp.BytesPerSec = (long)(dp.CurrentSize / DateTime.Now.Subtract(startTime).TotalSeconds);
+									dp.Progress = (float)dp.CurrentSize / totalSize * 100f;
 									dp.RemainTime = ((dp.BytesPerSec > 0) ? ((int)((dp.TotalSize - dp.CurrentSize) / dp.BytesPerSec)) : 0);
 								}
 								catch (Exception)
@@ -940,7 +921,7 @@ namespace LEGO.BCL
 											double totalSeconds = DateTime.Now.Subtract(lastUpdateTime).TotalSeconds;
 											if (totalSeconds > 0.0)
 											{
-												long bytesPerSec = (long)((double)size / totalSeconds);
+												long bytesPerSec = (long)(size / totalSeconds);
 												_logger?.Debug(logPrefix + " : Download statistics. bps = " + bytesPerSec.ToReadableSize() + ", size = " + size.ToReadableSize());
 												onStatistics?.Invoke(bytesPerSec, size);
 											}
@@ -1047,12 +1028,12 @@ namespace LEGO.BCL
 						}
 						else if (e.Error != null)
 						{
-							_logger?.Fatal(string.Format("{0} : {1}, {2}, HTTP Status = {3}", logPrefix, item.Url.ToReadableUrl(), item.LocalPath.ToReadablePath(), HttpDownloader.GetHTTPStatus(e.Error)), e.Error);
-							HttpDownloader.FireHttpError(item.Url, e.Error);
+							_logger?.Fatal(string.Format("{0} : {1}, {2}, HTTP Status = {3}", logPrefix, item.Url.ToReadableUrl(), item.LocalPath.ToReadablePath(), GetHTTPStatus(e.Error)), e.Error);
+							FireHttpError(item.Url, e.Error);
 							// The retry runs on a new task with tryCount increased, after the
 							// bytes already counted are taken back from the shared progress.
 							// Giving up after attempt 5 reports failure.
-							if (++tryCount <= 5)
+							if (++tryCount <= _maxTryCount)
 							{
 								lock (lockObj)
 								{
@@ -1060,7 +1041,7 @@ namespace LEGO.BCL
 								}
 								Task.Factory.StartNew(delegate
 								{
-									HttpDownloader.DownloadOne(item, po, onProgress, onFinished, tryCount);
+									DownloadOne(item, po, onProgress, onFinished, tryCount);
 								});
 							}
 							else
@@ -1086,7 +1067,7 @@ namespace LEGO.BCL
 			catch (Exception ex)
 			{
 				_logger?.Fatal(logPrefix + " : Failed to download " + item.Url + ", " + ex.Message, ex);
-				HttpDownloader.FireHttpError(item.Url, ex);
+				FireHttpError(item.Url, ex);
 				onFinished?.Invoke(false, item);
 			}
 		}
@@ -1102,7 +1083,7 @@ namespace LEGO.BCL
 			_logger?.Debug(logPrefix);
 			Timer statisticsTimer = new Timer
 			{
-				Interval = HttpDownloader._statisticsIntervalSec * 1000
+				Interval = _statisticsIntervalSec * 1000
 			};
 			Timer timer = new Timer
 			{
@@ -1120,7 +1101,7 @@ namespace LEGO.BCL
 				}
 				if (totalSize == -1)
 				{
-					totalSize = items.Sum((Item item) => HttpDownloader.GetSize(item.Url));
+					totalSize = items.Sum((Item item) => GetSize(item.Url));
 				}
 				DownloadProgress dp = new DownloadProgress
 				{
@@ -1140,7 +1121,7 @@ namespace LEGO.BCL
 					try
 					{
 						long size = dp.CurrentSize - lastStatisticsSize;
-						long bytesPerSec = (long)((double)size / DateTime.Now.Subtract(lastUpdateTime).TotalSeconds);
+						long bytesPerSec = (long)(size / DateTime.Now.Subtract(lastUpdateTime).TotalSeconds);
 						lastStatisticsSize = dp.CurrentSize;
 						lastUpdateTime = DateTime.Now;
 						_logger?.Debug(logPrefix + " : Download statistics. bps = " + bytesPerSec.ToReadableSize() + ", size = " + size.ToReadableSize());
@@ -1171,7 +1152,7 @@ namespace LEGO.BCL
 				List<Item> forRemainCounting = new List<Item>(items);
 				foreach (Item item in items)
 				{
-					if ((await HttpDownloader.DownloadOneAsync(item, po, delegate(Item oneItem, long received)
+					if ((await DownloadOneAsync(item, po, delegate(Item oneItem, long received)
 					{
 						lock (lockObj)
 						{
@@ -1180,8 +1161,8 @@ namespace LEGO.BCL
 								dp.FileName = oneItem.LocalPath;
 								dp.CurrentSize += received;
 								dp.CurrentSize = Math.Max(0L, dp.CurrentSize);
-								dp.BytesPerSec = (long)((double)dp.CurrentSize / DateTime.Now.Subtract(startTime).TotalSeconds);
-								dp.Progress = (float)dp.CurrentSize / (float)totalSize * 100f;
+								dp.BytesPerSec = (long)(dp.CurrentSize / DateTime.Now.Subtract(startTime).TotalSeconds);
+								dp.Progress = (float)dp.CurrentSize / totalSize * 100f;
 								dp.RemainTime = ((dp.BytesPerSec > 0) ? ((int)((dp.TotalSize - dp.CurrentSize) / dp.BytesPerSec)) : 0);
 							}
 							catch (Exception)
@@ -1213,7 +1194,7 @@ namespace LEGO.BCL
 					double totalSeconds = DateTime.Now.Subtract(lastUpdateTime).TotalSeconds;
 					if (totalSeconds > 0.0)
 					{
-						long bytesPerSec = (long)((double)size / totalSeconds);
+						long bytesPerSec = (long)(size / totalSeconds);
 						_logger?.Debug(logPrefix + " : Download statistics. bps = " + bytesPerSec.ToReadableSize() + ", size = " + size.ToReadableSize());
 						onStatistics?.Invoke(bytesPerSec, size);
 					}
@@ -1238,7 +1219,7 @@ namespace LEGO.BCL
 		{
 			string logPrefix = "HttpDownloader::DownloadOneAsync";
 			int tryCount = 1;
-			while (tryCount <= 5)
+			while (tryCount <= _maxTryCount)
 			{
 				// received is reset at the start of every attempt, so the negative delta on
 				// failure takes back only what this attempt had reported.
@@ -1291,7 +1272,7 @@ namespace LEGO.BCL
 					}
 					_logger?.Fatal($"{logPrefix} : Failed, Try count = {tryCount}, {item.Url}, {item.LocalPath.ToReadablePath()}, {ex.Message}", ex);
 					onProgress?.Invoke(item, received * -1);
-					HttpDownloader.FireHttpError(item.Url, ex);
+					FireHttpError(item.Url, ex);
 				}
 				catch (TaskCanceledException ex)
 				{
