@@ -70,16 +70,16 @@ namespace LEGO.BCL
             {
                 if (string.IsNullOrEmpty(path))
                 {
-                    var stackTrace = new CustomException("path is null.");
-                    _logger?.Fatal(stackTrace.StackTrace + " : path is null.", stackTrace);
+                    var failure = new CustomException("path is null.");
+                    _logger?.Fatal(failure.StackTrace + " : path is null.", failure);
                     return false;
                 }
 
                 var dir = Path.GetPathRoot(path);
                 if (string.IsNullOrEmpty(dir))
                 {
-                    var stackTrace = new CustomException("path root is null.");
-                    _logger?.Fatal(stackTrace.StackTrace + " : path root is null.", stackTrace);
+                    var failure = new CustomException("path root is null.");
+                    _logger?.Fatal(failure.StackTrace + " : path root is null.", failure);
                     return false;
                 }
 
@@ -88,8 +88,8 @@ namespace LEGO.BCL
                 var isNtfsDrive = DriveInfo.GetDrives().Where(d => d.IsReady).Any(d => d.Name.EqualIgnoreCase(dir) && d.DriveFormat.EqualIgnoreCase("NTFS"));
                 if (!isNtfsDrive)
                 {
-                    var stackTrace = new CustomException(dir + " is not NTFS Drive");
-                    _logger?.Fatal(stackTrace.StackTrace + " : " + dir + " is not NTFS Drive", stackTrace);
+                    var failure = new CustomException(dir + " is not NTFS Drive");
+                    _logger?.Fatal(failure.StackTrace + " : " + dir + " is not NTFS Drive", failure);
                 }
 
                 return isNtfsDrive;

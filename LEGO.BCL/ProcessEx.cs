@@ -356,8 +356,8 @@ namespace LEGO.BCL
                     if (GetProcess(process.Id) != null)
                         return true;
 
-                    var stackTrace = new CustomException($"Can't find process. id = {process.Id}, FileName = {fileName.ToReadablePath()}, Argument = {argument}");
-                    _logger?.Fatal($"{stackTrace.StackTrace} : Can't find process. id = {process.Id}, FileName = {fileName.ToReadablePath()}, Argument = {argument}", stackTrace);
+                    var failure = new CustomException($"Can't find process. id = {process.Id}, FileName = {fileName.ToReadablePath()}, Argument = {argument}");
+                    _logger?.Fatal($"{failure.StackTrace} : Can't find process. id = {process.Id}, FileName = {fileName.ToReadablePath()}, Argument = {argument}", failure);
                     return false;
                 }
             }

@@ -111,11 +111,11 @@ namespace LEGO.Service.Deploy {
         /// Only entries marked IsInstall count toward the size totals.
         /// </summary>
         ulong GetTotalSize() {
-            return DeployList.Aggregate((ulong) 0, (current1, entities) => entities.Entities.Where(entity => entity.IsInstall).Aggregate(current1, (current, entity) => current + entity.FileSize));
+            return DeployList.Aggregate((ulong) 0, (total, entities) => entities.Entities.Where(entity => entity.IsInstall).Aggregate(total, (current, entity) => current + entity.FileSize));
         }
 
         ulong GetTotalCompSize() {
-            return DeployList.Aggregate((ulong) 0, (current1, entities) => entities.Entities.Where(entity => entity.IsInstall).Aggregate(current1, (current, entity) => current + entity.CompFileSize));
+            return DeployList.Aggregate((ulong) 0, (total, entities) => entities.Entities.Where(entity => entity.IsInstall).Aggregate(total, (current, entity) => current + entity.CompFileSize));
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace LEGO.Service.Deploy {
         }
 
         void MakeDeployList() {
-            var logPrefix = nameof(Publish) + "::" + "MakeDeployList";
+            var logPrefix = nameof(Publish) + "::" + nameof(MakeDeployList);
             try {
                 var dirs = new List<string> {
                     DeployDir

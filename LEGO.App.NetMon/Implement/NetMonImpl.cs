@@ -171,11 +171,11 @@ namespace LEGO.App.NetMon.Implement
 
 			try
 			{
-				string listHost = Dns.GetHostAddresses(domain)[0].ToString();
+				string tracertIp = Dns.GetHostAddresses(domain)[0].ToString();
 
 				var hopArray = new JArray();
 
-				foreach (var entry in NetworkReachAbility.Tracert(listHost, TraceRtMaxHop, TraceRtTimeoutMs, TraceRtPingTry))
+				foreach (var entry in NetworkReachAbility.Tracert(tracertIp, TraceRtMaxHop, TraceRtTimeoutMs, TraceRtPingTry))
 				{
 					_param.logger?.Debug($"{logPrefix} : {entry}");
 
@@ -244,14 +244,12 @@ namespace LEGO.App.NetMon.Implement
 								// result, and it does so while holding the lock.
 								if (++tryCount != targets.Count) return;
 
-								var successReplies = replies.Where(r => r.Status == IPStatus.Success);
-
-								var successReplyArray = successReplies as PingReply[] ?? successReplies.ToArray();
+								var successReplyArray = replies.Where(r => r.Status == IPStatus.Success).ToArray();
 
 								// The average and the minimum count successful replies only and are
 								// 0 when there are none, as a failed reply's time is 0. Max covers
 								// every reply.
-								double pingAvg = successReplyArray.Any() ? successReplyArray.ToList().Average(r => r.RoundtripTime) : 0.0;
+								double pingAvg = successReplyArray.Any() ? successReplyArray.Average(r => r.RoundtripTime) : 0.0;
 
 								string pingIpStr = "0.0.0.0";
 								if (successReplyArray.Any())
